@@ -40,7 +40,9 @@ namespace task
             // this.Width (550 - 44 = 506).
             InitializeComponents();
             // The first fetch starts as soon as the controls exist, so the list fills without user
-            // action.
+            // action. Its result is marshalled back with BeginInvoke, which needs the window handle,
+            // so the handle is created first in case the fetch returns before the dialog is shown.
+            CreateHandle();
             LoadFilesAsync();
         }
 
