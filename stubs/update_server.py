@@ -38,10 +38,11 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         host = self.headers.get("Host", f"127.0.0.1:{PORT}")
         listed = packages(host)
+        name = unquote(self.path[len("/files/"):])
         if self.path == "/list":
             body, kind = json.dumps(listed).encode("utf-8"), "application/json; charset=utf-8"
-        elif self.path.startswith("/files/") and unquote(self.path[7:]) in [p["Name"] for p in listed]:
-            with open(os.path.join(FOLDER, unquote(self.path[7:])), "rb") as f:
+        elif self.path.startswith("/files/") and name in [p["Name"] for p in listed]:
+            with open(os.path.join(FOLDER, name), "rb") as f:
                 body, kind = f.read(), "application/octet-stream"
         else:
             self.send_error(404)
