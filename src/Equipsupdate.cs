@@ -276,32 +276,39 @@ namespace task
             {
                 var files = VpsFileFetcher.FetchFiles();
                 // Controls may only be touched on the thread that created them, hence the marshal
-                // back with BeginInvoke.
-                this.BeginInvoke(new Action(() =>
+                // back with BeginInvoke. A dialog closed while the fetch ran has no handle left, so
+                // the result is dropped instead of ending the process from this pool thread.
+                try
                 {
-                    // Cleared again because several refreshes can be queued; each result replaces
-                    // the list instead of adding to it, and the last to arrive wins.
-                    _lstFiles.Items.Clear();
-                    foreach (var f in files)
+                    this.BeginInvoke(new Action(() =>
                     {
-                        _lstFiles.Items.Add(f);
-                    }
+                        // Cleared again because several refreshes can be queued; each result replaces
+                        // the list instead of adding to it, and the last to arrive wins.
+                        _lstFiles.Items.Clear();
+                        foreach (var f in files)
+                        {
+                            _lstFiles.Items.Add(f);
+                        }
 
-                    if (_lstFiles.Items.Count > 0)
-                    {
-                        // Selecting the first item fires SelectedIndexChanged, which fills the
-                        // remarks box.
-                        _lstFiles.SelectedIndex = 0;
-                        _btnUpdate.Enabled = true;
-                        _lblStatus.ForeColor = System.Drawing.Color.FromArgb(46, 204, 113);
-                        _lblStatus.Text = $"Found {_lstFiles.Items.Count} update package(s) available.";
-                    }
-                    else
-                    {
-                        _lblStatus.ForeColor = System.Drawing.Color.FromArgb(231, 76, 60);
-                        _lblStatus.Text = "No update packages found.";
-                    }
-                }));
+                        if (_lstFiles.Items.Count > 0)
+                        {
+                            // Selecting the first item fires SelectedIndexChanged, which fills the
+                            // remarks box.
+                            _lstFiles.SelectedIndex = 0;
+                            _btnUpdate.Enabled = true;
+                            _lblStatus.ForeColor = System.Drawing.Color.FromArgb(46, 204, 113);
+                            _lblStatus.Text = $"Found {_lstFiles.Items.Count} update package(s) available.";
+                        }
+                        else
+                        {
+                            _lblStatus.ForeColor = System.Drawing.Color.FromArgb(231, 76, 60);
+                            _lblStatus.Text = "No update packages found.";
+                        }
+                    }));
+                }
+                catch (InvalidOperationException)
+                {
+                }
             });
         }
 
